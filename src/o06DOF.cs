@@ -1,0 +1,169 @@
+using UnityEngine;
+
+public class o06DOF
+{
+    /// <summary>
+    /// 六轴融合
+    /// </summary>
+    public class SixAxisFusion
+    {
+        public Quaternion quaternion = new(0, 0, 0, 1);
+
+        public Vector3 speed = Vector3.zero;
+        public Vector3 locus = Vector3.zero;
+        public Vector3 rotation = Vector3.zero;
+
+
+        private Vector3 acceleratorOffset;
+        private Vector3 gyroscopeOffset;
+
+        private float gForce;
+
+        private float gyroscopeToDegree;
+
+        private Vector3 previousAccelerator;
+        public Vector3 acceleratorGlobal;
+
+        public SixAxisFusion(Vector3 acceleratorOffset, Vector3 gyroscopeOffset, float gForce, float gyroscopeToDegree)
+        {
+            this.acceleratorOffset = acceleratorOffset;
+            this.gyroscopeOffset = gyroscopeOffset;
+            this.gForce = gForce;
+            this.gyroscopeToDegree = gyroscopeToDegree;
+            previousAccelerator = new Vector3(0, -gForce, 0);
+            acceleratorGlobal = new Vector3(0, -gForce, 0);
+        }
+
+        float overallGVectorCredibility = 0;
+
+        private Quaternion update(Vector3 accelerator, Vector3 gyroscope)
+        {
+            accelerator += acceleratorOffset;
+            gyroscope += gyroscopeOffset;
+            gyroscope *= gyroscopeToDegree;
+
+            Quaternion tempQuaternion = new Quaternion();
+            tempQuaternion.eulerAngles = gyroscope;
+            quaternion *= tempQuaternion;
+
+            var accelerationRSensitivity = 1 / (1 +
+                                                Mathf.Pow(Mathf.Abs(Mathf.Sqrt(accelerator.sqrMagnitude) - gForce) /
+                                                          gForce * 16, 1));
+            var accelerationAngleSensitivity =
+                1 / (1f + Mathf.Pow((Vector3.Angle(accelerator, tempQuaternion * previousAccelerator)), 1f));
+
+            overallGVectorCredibility = overallGVectorCredibility * 0.3f +
+                                        accelerationRSensitivity * accelerationAngleSensitivity * 0.7f;
+
+            var gyroscopeCredibility = Mathf.Pow(1 - 1 / (1f + gyroscope.magnitude), 5);
+
+            acceleratorGlobal = quaternion * accelerator;
+            var compensationTarget = new Vector3(0, -1, 0);
+            var tempTotal =
+                Vector3.Angle(acceleratorGlobal, compensationTarget);
+
+            var insurance = Vector3.RotateTowards(acceleratorGlobal,
+                compensationTarget, tempTotal / 180f *
+                                    Mathf.PI * Mathf.Pow(overallGVectorCredibility, 1) * 0.1f, 1f);
+
+            var tempFromTo = Quaternion.FromToRotation(quaternion * accelerator, insurance);
+
+            quaternion = tempFromTo * quaternion;
+
+            previousAccelerator = accelerator;
+            rotation = gyroscope;
+
+            speed = speed * 0.95f + accelerationNG;
+            locus = locus * 0.95f + speed;
+            return quaternion;
+        }
+        
+        public void ResetToInitialRotation()
+        {
+            quaternion = Quaternion.identity;  // 重置为默认朝向
+            speed = Vector3.zero;
+            locus = Vector3.zero;
+            rotation = Vector3.zero;
+            previousAccelerator = new Vector3(0, -gForce, 0);
+            acceleratorGlobal = new Vector3(0, -gForce, 0);
+        
+            Debug.Log("重置到初始状态");
+        }
+
+        public Quaternion tranUpdateData(SixData sixData)
+        {
+            return update(sixData.Acc, sixData.Gryo);
+        }
+
+        public SixData getSixAxisByBytes(byte[] bytes)
+        {
+            var min = bytes[16];
+            var sec = bytes[17];
+            var millis = SNum(bytes[1], bytes[2]);
+            var lastMs = ((min * 60d) + sec) * 1000d + millis;
+            if (LastMS == 0) LastMS = lastMs;
+            var timeGapMs = lastMs - LastMS;
+
+
+            LastMS = lastMs;
+            var TimeGap = timeGapMs / 1000;
+
+            var Index = bytes[3].ToString();
+            var Ax = (SNum(bytes[4], bytes[5]) / 32768f) * 16f;
+            var Ay = (SNum(bytes[6], bytes[7]) / 32768f) * 16f;
+            var Az = (SNum(bytes[8], bytes[9]) / 32768f) * 16f;
+            var arg = (SNum(bytes[10], bytes[11]) / 32768f) * 2000f;
+            var brg = (SNum(bytes[12], bytes[13]) / 32768f) * 2000f;
+            var crg = (SNum(bytes[14], bytes[15]) / 32768f) * 2000f;
+            var acce = new[] { Ax.ToString("#0.000"), Ay.ToString("#0.000"), Az.ToString("#0.000") };
+            var gyro = new[] { arg.ToString("#0.000"), brg.ToString("#0.000"), crg.ToString("#0.000") };
+            var TimeStamp = new[] { min.ToString(), sec.ToString(), millis.ToString() };
+            var agx = arg * (float)TimeGap;
+            var agy = brg * (float)TimeGap;
+            var agz = crg * (float)TimeGap;
+
+
+            return new SixData(new Vector3(Ax, Ay, Az),
+                new Vector3(agx, agy, agz), min, sec, millis);
+        }
+
+        protected double LastMS = 0;
+
+        private float SNum(byte b1, byte b2)
+        {
+            var temp = (ushort) (b1 * 256 + b2);
+            var temp1 = (short) temp;
+            return temp1;
+        }
+
+        public Vector3 accelerationNG
+        {
+            get
+            {
+                Quaternion tempQuaternion =
+                    new Quaternion(quaternion.x, quaternion.y, quaternion.z, -quaternion.w);
+                return previousAccelerator - tempQuaternion * new Vector3(0, -gForce, 0);
+            }
+        }
+    }
+
+
+    public class SixData
+    {
+        public Vector3 Acc;
+        public Vector3 Gryo;
+
+        public int Min;
+        public int Sec;
+        public float Millis;
+
+        public SixData(Vector3 acc, Vector3 gyro, int min, int sec, float millis)
+        {
+            Acc = acc;
+            Gryo = gyro;
+            Min = min;
+            Sec = sec;
+            Millis = millis;
+        }
+    }
+}
