@@ -1,4 +1,3 @@
-using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json.Linq;
 using o0;
 using o0.Geometry;

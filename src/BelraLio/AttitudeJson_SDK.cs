@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using o0.IMU;
-using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json.Linq;
 using o0.Geometry;
 
@@ -57,7 +56,7 @@ namespace BelraLio
                     "ThresholdRate" //类型是double
                 }
             );
-            InitJsonClass<EllipsoidFitting>(() => new EllipsoidFitting(default, (Matrix<double>)null, default), new[]
+            InitJsonClass<EllipsoidFitting>(() => new EllipsoidFitting(default, (MathNet.Numerics.LinearAlgebra.Matrix<double>)null, default), new[]
                 {
                     "Center", //类型是o0.Geometry.Vector<double>
                     "CorrectMatrixArray", //类型是MathNet.Numerics.LinearAlgebra.Matrix

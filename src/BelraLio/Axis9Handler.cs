@@ -10,7 +10,7 @@ namespace BelraLio
 {
     public class Axis9Handler : AxisBaseHandler
     {
-        private o09AxisAfterPririVioFromDll _9Axis;
+        private o09AxisAfterPririVioFromDll_SDK _9Axis;
         private bool _magCompleted = false;
         /// <summary>
         /// These axis mappings are what saved calibration records are checked against; changing
@@ -30,7 +30,7 @@ namespace BelraLio
         {
             // Every Init creates a fresh fusion object, which drops all states and calibration,
             // and then reapplies the stored identity.
-            _9Axis = new o09AxisAfterPririVioFromDll(GyrByteIndex, AccByteIndex, MagByteIndex);
+            _9Axis = new o09AxisAfterPririVioFromDll_SDK(GyrByteIndex, AccByteIndex, MagByteIndex);
             LoadIdentity();
         }
 

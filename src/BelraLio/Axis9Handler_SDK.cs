@@ -5,6 +5,7 @@ using o0.IMU;
 using System;
 using System.Reflection;
 using UnityEngine;
+using Quaternion = o0.Geometry.Quaternion;
 
 namespace BelraLio
 {

@@ -28,6 +28,7 @@ namespace BelraLio
         public BluetoothStatusEnum bluetoothStatus;
 
         private float _lastWriteDataTime;
+        public BluetoothWindows BluetoothWindows;
 
         public bool moduleInited;
 
@@ -284,7 +285,7 @@ namespace BelraLio
             valsaNiaHelper.aimHandler.OnDataReceived(valueClone);
         }
         
-        private void OnCharacteristicChanged_windows(byte[] value)
+        private void OnCharacteristicChanged_windows(string deviceId, byte[] value)
         {
             // A null helper equals the null _bluetoothHelper that the Windows path leaves in
             // place, so the helper check passes.

@@ -1,6 +1,6 @@
 using ArduinoBluetoothAPI;
 using Newtonsoft.Json.Linq;
-using o06DOF;
+using static o06DOF;
 using BelraLio;
 using System;
 using System.Collections;

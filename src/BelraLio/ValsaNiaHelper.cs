@@ -121,9 +121,7 @@ namespace BelraLio
         /// <param name="callback">回调</param>
         public void ValidateEmail(string email, int code, Action<RequestResult> callback)
         {
-            // This passes the code as the language argument of SendEmailValidateCode and never
-            // calls a validation method.
-            this.valsaNiaNetwork.SendEmailValidateCode(email, code, callback);
+            this.valsaNiaNetwork.ValidateEmailCode(email, code, callback);
         }
 
         /// <summary>
