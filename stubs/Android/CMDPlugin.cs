@@ -263,13 +263,13 @@ namespace Stubs.Android
             return str != null && writeBytes(Encoding.UTF8.GetBytes(str));
         }
 
-        /// <summary>False until the link is ready (and for null); else the device receives it.</summary>
+        /// <summary>False until the link is ready, once the device dropped it, and for null; else the device receives it.</summary>
         public bool writeBytes(byte[] bytes)
         {
             SimulatedBleDevice device;
             lock (sync)
             {
-                if (bytes == null || link == null || !link.Ready)
+                if (bytes == null || link == null || !link.Ready || !link.Device.Connected)
                 {
                     return false;
                 }

@@ -96,7 +96,8 @@ namespace BusinessServer
                 ["/BelraLio/UploadCustomLeaderboardScore"] = WithUser(UploadCustom),
                 ["/BelraLio/GetCustomLeaderboard"] = WithUser(GetCustom),
                 ["/BelraLio/saveCalibrateRecord"] = SaveCalibrate,
-                ["/BelraLio/getCalibrateRecord"] = r => Ok(calibrate.TryGetValue(r.Args["mac"] ?? "", out string rec) ? rec : null),
+                // No record is not code 0: the client takes every code-0 answer as a record to restore.
+                ["/BelraLio/getCalibrateRecord"] = r => calibrate.TryGetValue(r.Args["mac"] ?? "", out string rec) ? Ok(rec) : new Answer(12, "no record"),
             };
         }
 
