@@ -148,14 +148,19 @@ public static class BleApi
 
     public static ScanStatus PollService(out Service service, bool block)
     {
+        return Poll(serviceQueue, out service);
+    }
+
+    private static ScanStatus Poll<T>(Queue<T> queue, out T item)
+    {
         lock (gate)
         {
-            if (serviceQueue.Count > 0)
+            if (queue.Count > 0)
             {
-                service = serviceQueue.Dequeue();
+                item = queue.Dequeue();
                 return ScanStatus.AVAILABLE;
             }
-            service = default;
+            item = default;
             return ScanStatus.FINISHED;
         }
     }
@@ -188,16 +193,7 @@ public static class BleApi
 
     public static ScanStatus PollCharacteristic(out Characteristic characteristic, bool block)
     {
-        lock (gate)
-        {
-            if (characteristicQueue.Count > 0)
-            {
-                characteristic = characteristicQueue.Dequeue();
-                return ScanStatus.AVAILABLE;
-            }
-            characteristic = default;
-            return ScanStatus.FINISHED;
-        }
+        return Poll(characteristicQueue, out characteristic);
     }
 
     /// <summary>Connects to the device; from then on its notify packets queue up for PollData.</summary>
