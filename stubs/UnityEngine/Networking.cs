@@ -65,8 +65,6 @@ namespace UnityEngine.Networking
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
-        public string error { get; private set; }
-        public long responseCode { get; private set; }
 
         public static UnityWebRequest Post(string uri, WWWForm form)
         {
@@ -123,27 +121,23 @@ namespace UnityEngine.Networking
                 }
                 using HttpResponseMessage response = await client.SendAsync(message, cancel.Token);
                 byte[] body = await response.Content.ReadAsByteArrayAsync(cancel.Token);
-                responseCode = (long)response.StatusCode;
                 string handlerError = downloadHandler?.Receive(body);
                 if (!response.IsSuccessStatusCode)
                 {
                     result = Result.ProtocolError;
-                    error = "HTTP/" + response.Version + " " + responseCode + " " + response.ReasonPhrase;
                 }
                 else if (handlerError != null)
                 {
                     result = Result.DataProcessingError;
-                    error = handlerError;
                 }
                 else
                 {
                     result = Result.Success;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 result = Result.ConnectionError;
-                error = e.Message;
             }
             finally
             {

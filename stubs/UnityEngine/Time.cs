@@ -8,11 +8,6 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
 
-        public static float time
-        {
-            get { return (float)elapsed; }
-        }
-
         public static float realtimeSinceStartup
         {
             get { return (float)elapsed; }
