@@ -271,6 +271,18 @@ namespace BelraLio.Tests
             Assert.False(other.Connected);
             Assert.Null(helper.GetMacAddress());
             Assert.Equal("{AA:BB:CC:DD:EE:01}", helper.GetDeviceInfo("u", 1).mac);
+
+            // Reading record 1 while the other bow connects under record 2 leaves the link's record alone.
+            helper.Connect("u", 2);
+            Assert.True(RunUntilInited(helper));
+            Assert.Equal("{AA:BB:CC:DD:EE:01}", helper.GetDeviceInfo("u", 1).mac);
+            other.Send("{AA:BB:CC:DD:EE:02}");
+            EngineStandIn.RunFrames(2);
+
+            Assert.Single(events.Errors);
+            Assert.True(other.Connected);
+            Assert.Equal("{AA:BB:CC:DD:EE:02}", helper.GetDeviceInfo("u", 2).mac);
+            Assert.Null(helper.GetDeviceInfo("u", 3));
         }
 
         [Theory]

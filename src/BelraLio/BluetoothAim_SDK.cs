@@ -927,8 +927,8 @@ namespace BelraLio
 
         public AimDeviceInfo onGetAimDeviceInfos(string _userTags, int _deviceId)
         {
-            OnGetAimDeviceInfo(_userTags, _deviceId);
-            return aimDeviceInfo;
+            var tempData = PlayerPrefs.GetString(keyPrefix + _userTags + _deviceId.ToString(), "");
+            return tempData != "" ? JsonUtility.FromJson<AimDeviceInfo>(tempData) : null;
         }
         private void OnGetAimDeviceInfo(string _userTags, int _deviceId)
         {
