@@ -275,18 +275,11 @@ namespace BelraLio.Tests
         {
             bool phone = serverIndex == 0;
             int code = SendCode(helper, serverIndex, account);
-            var valid = LocalServer.Await<RequestResult>(cb =>
-            {
-                if (phone)
-                    helper.ValidatePhone(account, code, cb);
-                else
-                    helper.ValidateEmail(account, code, cb);
-            });
-            Assert.Equal(0, valid.code);
             string user = Fresh("u"), password = Fresh("p");
-            var registered = LocalServer.Await<RequestResult>(cb =>
-                helper.Register(serverIndex, user, password, phone ? "" : account, phone ? account : "", code, cb));
-            Assert.Equal(0, registered.code);
+            RequestResult Attempt(int sentCode) => LocalServer.Await<RequestResult>(cb =>
+                helper.Register(serverIndex, user, password, phone ? "" : account, phone ? account : "", sentCode, cb));
+            Assert.NotEqual(0, Attempt(Wrong(code)).code);
+            Assert.Equal(0, Attempt(code).code);
             return (user, password);
         }
 

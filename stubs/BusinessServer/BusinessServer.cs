@@ -60,9 +60,8 @@ namespace BusinessServer
         private readonly Dictionary<string, User> usersByName = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<int, User> usersById = new Dictionary<int, User>();
         private readonly Dictionary<string, User> tokens = new Dictionary<string, User>();
-        // "phone:..." / "email:..." -> the last code sent, and whether validate* accepted it.
+        // "phone:..." / "email:..." -> the last code sent.
         private readonly Dictionary<string, int> codes = new Dictionary<string, int>();
-        private readonly HashSet<string> validated = new HashSet<string>();
         // secret -> userId -> season points
         private readonly Dictionary<string, Dictionary<int, long>> season = new Dictionary<string, Dictionary<int, long>>();
         // secret|taskId|difficultType|modeType|deviceType -> every upload
@@ -227,7 +226,6 @@ namespace BusinessServer
             int code = RandomNumberGenerator.GetInt32(100000, 1000000);
             string key = kind + ":" + account;
             codes[key] = code;
-            validated.Remove(key);
             Print((kind == "phone" ? "SMS to " : "Mail to ") + account + ": code " + code);
             return Ok();
         }
@@ -237,7 +235,6 @@ namespace BusinessServer
             string key = kind + ":" + account;
             if (string.IsNullOrEmpty(account) || !codes.TryGetValue(key, out int sent) || code != sent.ToString())
                 return new Answer(2, "wrong code");
-            validated.Add(key);
             long ts = Now();
             return Ok(new JObject { [kind] = account, ["timestamp"] = ts, ["sign"] = Sign(kind + "|" + account + "|" + ts) });
         }
@@ -252,7 +249,7 @@ namespace BusinessServer
             string kind = serverIndex == 0 ? "phone" : "email";
             string account = r.Args[kind];
             string key = kind + ":" + account;
-            if (string.IsNullOrEmpty(account) || !validated.Contains(key) || r.Args["code"] != codes[key].ToString())
+            if (string.IsNullOrEmpty(account) || !codes.TryGetValue(key, out int sent) || r.Args["code"] != sent.ToString())
                 return new Answer(2, "wrong code");
             string username = r.Args["username"], password = r.Args["password"];
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
@@ -260,7 +257,6 @@ namespace BusinessServer
             if (usersByName.ContainsKey(username)) return new Answer(5, "username taken");
 
             codes.Remove(key);
-            validated.Remove(key);
             User user = new User { Id = usersById.Count + 1, Username = username, Password = password, Nickname = username };
             if (kind == "phone") user.Phone = account; else user.Email = account;
             usersByName[username] = user;
