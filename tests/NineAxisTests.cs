@@ -185,9 +185,10 @@ namespace BelraLio.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void TheNextConnectionRestoresTheRecordUnlessItsByteIndicesDiffer(bool otherByteIndices)
+        [InlineData(false, null)]
+        [InlineData(true, null)]
+        [InlineData(false, "ByteReverseMS")]
+        public void TheNextConnectionRestoresTheRecordUnlessItsByteIndicesDiffer(bool otherByteIndices, string missingKey)
         {
             var (helper, bow) = Bow();
             Send(bow, System.Text.Encoding.ASCII.GetBytes(Mac));
@@ -200,6 +201,13 @@ namespace BelraLio.Tests
             {
                 var json = JObject.Parse(record);
                 json["GyrByteIndex"] = new JArray(1, 2, 3);
+                PlayerPrefs.SetString(RecordKey, json.ToString());
+            }
+            if (missingKey != null)
+            {
+                // A record without one of the member names reads that member as its default.
+                var json = JObject.Parse(record);
+                json.Remove(missingKey);
                 PlayerPrefs.SetString(RecordKey, json.ToString());
             }
 
@@ -216,6 +224,18 @@ namespace BelraLio.Tests
             for (int i = 0; i < 200; i++)
                 Send(bow2, Distorted(pose, pose, Bias));
             Assert.True(AimError(pose) < 1.5f);
+        }
+
+        [Fact]
+        public void RecordJsonKeepsNullArrayElementsAndReadsAMissingKeyAsItsDefault()
+        {
+            var sdk = new AttitudeJson_SDK();
+            var older = new AttitudeJson();
+            Assert.Equal("[true,null]", sdk.Stringify(new bool?[] { true, null }));
+            Assert.Equal("[true,null]", older.Stringify(new bool?[] { true, null }));
+            Assert.Equal(new o0.IMU.ByteToShorts[] { null }, sdk.Parse<o0.IMU.ByteToShorts[]>("[null]"));
+            Assert.Equal(new o0.IMU.ByteToShorts[] { null }, older.Parse<o0.IMU.ByteToShorts[]>("[null]"));
+            Assert.Equal(3, older.Parse<o0.IMU.ByteToShort>("{\"MinCount\":3,\"Short\":null}").MinCount);
         }
 
         [Fact]

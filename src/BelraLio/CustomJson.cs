@@ -137,7 +137,8 @@ namespace BelraLio
                     var array = (Array) o;
                     for (int i = 0; i < array.Length; i++)
                     {
-                        jArray.Add(f(array.GetValue(i)));
+                        var item = array.GetValue(i);
+                        jArray.Add(item == null ? null : f(item));
                     }
                     return jArray;
                 }
@@ -154,9 +155,8 @@ namespace BelraLio
         
         public object ParseByExporter(JToken jt, Type type)
         {
-            // A missing key gives a C# null token instead of a JSON null, and jt.Type then throws
-            // a NullReferenceException.
-            if (jt.Type == JTokenType.Null)
+            // A missing key gives a C# null token; it reads as null, like a JSON null.
+            if (jt == null || jt.Type == JTokenType.Null)
             {
                 return null;
             }
@@ -176,7 +176,7 @@ namespace BelraLio
                     var array = Array.CreateInstance(valueType, jArray.Count);
                     for (int i = 0; i < array.Length; i++)
                     {
-                        array.SetValue(f(jArray[i]), i);
+                        array.SetValue(jArray[i].Type == JTokenType.Null ? null : f(jArray[i]), i);
                     }
                     return array;
                 }

@@ -153,7 +153,7 @@ namespace BelraLio
                     JArray jarr = new JArray();
                     Array arr = (Array)o;
                     for (int i = 0; i < arr.Length; i++)
-                        jarr.Add(importer(arr.GetValue(i)));
+                        jarr.Add(arr.GetValue(i) == null ? null : importer(arr.GetValue(i)));
                     return jarr;
                 }
                 else
@@ -177,9 +177,9 @@ namespace BelraLio
         /// </summary>
         public System.Object ParseByExporter(JToken jt, Type type)
         {
-            // Throws NullReferenceException when jt itself is null, e.g. when FetchFieldValues
-            // asks for a name the JSON lacks.
-            if (jt.Type == JTokenType.Null)
+            // jt itself is null when FetchFieldValues asks for a name the JSON lacks; that reads
+            // as null too.
+            if (jt == null || jt.Type == JTokenType.Null)
                 return null;
             Func<JToken, System.Object> exporter = null;
             exporterDict.TryGetValue(type, out exporter);
@@ -197,7 +197,7 @@ namespace BelraLio
                     JArray jarr = (JArray)jt;
                     Array dArray = Array.CreateInstance(eleType, jarr.Count);
                     for (int i = 0; i < dArray.Length; i++)
-                        dArray.SetValue(exporter(jarr[i]), i);
+                        dArray.SetValue(jarr[i].Type == JTokenType.Null ? null : exporter(jarr[i]), i);
                     return dArray;
                 }
                 else
