@@ -103,6 +103,7 @@ public class o06DOF
             var lastMs = ((min * 60d) + sec) * 1000d + millis;
             if (LastMS == 0) LastMS = lastMs;
             var timeGapMs = lastMs - LastMS;
+            if (timeGapMs < 0) timeGapMs += 60 * 60 * 1000d; // the clock's minutes run 0-59
 
 
             LastMS = lastMs;

@@ -26,8 +26,7 @@ namespace BelraLio.Tests
             }
         }
 
-        // BleWinHelper's data handler is static and outlives the facade, so each Windows link in
-        // this file uses an address no earlier test linked to.
+        // Each link in this file uses an address no earlier test linked to.
         private static string NextAddress()
         {
             return "AA:BB:CC:DD:E6:" + (++addressCount).ToString("X2");
@@ -251,6 +250,56 @@ namespace BelraLio.Tests
             helper.Disconnect();
             bow.Remove();
             return (helper, new SimulatedBleDevice("HOUYI Pro", NextAddress()).PutNearby());
+        }
+
+        [Fact]
+        public void ScansPassOverUnnamedDevicesToTheBow()
+        {
+            var helper = Facade(RuntimePlatform.Android);
+            new SimulatedBleDevice(null, NextAddress()).PutNearby();
+            var unnamed = new SimulatedBleDevice("", NextAddress()).PutNearby();
+            var bow = new SimulatedBleDevice("HOUYI Pro", NextAddress()).PutNearby();
+            helper.Connect("u", 1);
+            EngineStandIn.RunFor(2f);
+            Assert.True(bow.Connected);
+            helper.Disconnect();
+            EngineStandIn.RunFor(1f);
+
+            var older = new GameObject("older").AddComponent<BluetoothAim>();
+            older.valsaNiaHelper = helper;
+            older.Connect();
+            EngineStandIn.RunFor(2f);
+            Assert.True(bow.Connected);
+            Assert.False(unnamed.Connected);
+        }
+
+        [Fact]
+        public void TheOlderAimReadsOnlyTheStoredDeviceRecord()
+        {
+            var older = new GameObject("older").AddComponent<BluetoothAim>();
+            older.valsaNiaHelper = ValsaNiaHelper.GetInstance();
+            older.initAimDeviceInfo("u", 1, false);
+            Assert.Equal(1, older.onGetAimDeviceInfos("u", 1).id);
+            Assert.Null(older.onGetAimDeviceInfos("u", 2));
+        }
+
+        [Fact]
+        public void SixAxisPacketsTurnTheAimByTheGyroscopeAcrossTheDeviceClocksHour()
+        {
+            var helper = Facade(RuntimePlatform.Android);
+            var bow = new SimulatedBleDevice("HOUYI Pro", NextAddress()).PutNearby();
+            helper.SetSensorAxisType(SensorAxisType.SixAxisSensor);
+            var euler = Vector3.zero;
+            helper.OnSixAxisRotationUpdate += e => euler = e;
+            helper.Connect("u", 1);
+            Assert.True(RunUntilInited(helper));
+            Assert.Equal(new[] { "M", "B", "B" }, bow.WrittenTexts());
+
+            // Level, turning 61 degrees a second about the vertical; the clock goes 59:59.995, 00:00.005.
+            foreach (var (min, sec, ms) in new[] { (59, 59, 995), (0, 0, 5) })
+                bow.Send(123, (byte)(ms >> 8), (byte)ms, 0, 0, 0, 0xF8, 0, 0, 0, 0, 0, 0x03, 0xE8, 0, 0, (byte)min, (byte)sec, 0, 125);
+            EngineStandIn.RunFrames(2);
+            Assert.InRange(euler.y, 0.5f, 0.7f);
         }
 
         [Fact]

@@ -51,9 +51,10 @@ namespace BelraLio
         private System.Action OnConnectionFailed;
         /// <summary>
         /// Static, so every instance shares it. Each RegisterTo adds a handler that passes data on
-        /// only when the device id matches that instance's selectedDeviceId.
+        /// only when the device id matches that instance's selectedDeviceId; OnDestroy removes it.
         /// </summary>
         private static System.Action<string, byte[]> OnCharacteristicChanged;
+        private System.Action<string, byte[]> _characteristicChangedHandler;
 
         public static BleWinHelper RegisterTo(ValsaNiaHelper _valsaNiaHelper, BluetoothWindows bluetoothWindows, string logTip = "first")
         {
@@ -83,13 +84,14 @@ namespace BelraLio
             {
                 bluetoothWindows.OnConnectionFailed?.Invoke();
             };
-            OnCharacteristicChanged += (string deviceID, byte[] bytes) =>
+            bleWinHelper._characteristicChangedHandler = (string deviceID, byte[] bytes) =>
             {
                 if (deviceID == bleWinHelper.selectedDeviceId)
                 {
                     bluetoothWindows.OnCharacteristicChanged?.Invoke(deviceID, bytes);
                 }
             };
+            OnCharacteristicChanged += bleWinHelper._characteristicChangedHandler;
 
             return bleWinHelper;
         }
@@ -112,6 +114,7 @@ namespace BelraLio
 
         private void OnDestroy()
         {
+            OnCharacteristicChanged -= _characteristicChangedHandler;
             BleApi.Quit();
         }
 
@@ -282,9 +285,9 @@ namespace BelraLio
                 lastError = error.msg;
                 // A send failure for the selected device while subscribed is treated as a lost
                 // connection.
-                if (lastError.Contains("SendDataAsync") &&
-                    lastError.Contains(selectedDeviceId) &&
-                    isSubscribed)
+                if (isSubscribed &&
+                    lastError.Contains("SendDataAsync") &&
+                    lastError.Contains(selectedDeviceId))
                 {
                     HandleConnectFail();
                 }

@@ -303,8 +303,8 @@ namespace BelraLio
             {
                 ValsaNiaLogger.Log(this, "发现设备" + device.DeviceName);
                 // deviceConfig.deviceName is searched with Contains, so a scanned name matches
-                // when it is a substring of the configured value.
-                if (deviceConfig.deviceName.Contains(device.DeviceName))
+                // when it is a non-empty substring of the configured value.
+                if (!string.IsNullOrEmpty(device.DeviceName) && deviceConfig.deviceName.Contains(device.DeviceName))
                 {
                     _bluetoothHelper.setDeviceName(device.DeviceName);
                     _bluetoothHelper.Connect();
@@ -323,14 +323,15 @@ namespace BelraLio
             {
                 if (BluetoothWindows.IsWindows())
                 {
+                    _lastWriteDataTime = Time.realtimeSinceStartup;
                     return BluetoothWindows.Write.Invoke(data);
                 }
                 
                 var ch1 = new BluetoothHelperCharacteristic(_characteristicWrite.getName());
                 ch1.setService(_bluetoothService.getName());
                 _bluetoothHelper.WriteCharacteristic(ch1, data);
-                // Only the BLE path records the write time, and the 0.2 s queue throttle is
-                // measured from it. Windows writes do not reset it.
+                // Both paths record the write time, and the 0.2 s queue throttle is measured
+                // from it.
                 _lastWriteDataTime = Time.realtimeSinceStartup;
                 return true;
             }
@@ -644,8 +645,8 @@ namespace BelraLio
         */
         public AimDeviceInfo onGetAimDeviceInfos(string _userTags,int _deviceId)
         {
-            OnGetAimDeviceInfo(_userTags,_deviceId);
-            return aimDeviceInfo;
+            var jsonStr = PlayerPrefs.GetString(keyPrefix+_userTags+_deviceId.ToString(), "");
+            return jsonStr != "" ? JsonUtility.FromJson<AimDeviceInfo>(jsonStr) : null;
         }
         
         private void OnGetAimDeviceInfo(string _userTags,int _deviceId)

@@ -440,7 +440,7 @@ namespace BelraLio
                     foreach (var item in list)
                     {
                         var p = item.Trim();
-                        if (string.Equals(p, device.DeviceName.Trim(), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(p, device.DeviceName?.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
 
                             _bluetoothHelper.setDeviceName(device.DeviceName);
@@ -491,6 +491,7 @@ namespace BelraLio
             {
                 if (BluetoothWindows.IsWindows())
                 {
+                    _lastWriteDataTime = Time.realtimeSinceStartup;
                     return _bluetoothWindows.Write(data);
                 }
                 // Throws when the write characteristic was not found; the catch turns that into a
