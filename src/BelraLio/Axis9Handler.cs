@@ -39,8 +39,8 @@ namespace BelraLio
             UpdateCheckGyrCompleted();
             o0.Geometry.Quaternion newRotation = o0.Geometry.Quaternion.Identity;
 
-            // The lock guards against other calls that use _9Axis. If the update throws, Identity
-            // is still passed on as the new rotation.
+            // The lock guards against other calls that use _9Axis. If the update throws, the last
+            // rotation is kept.
             try
             {
                 lock (_9Axis)
@@ -52,12 +52,12 @@ namespace BelraLio
                         new byte[]{ bytes[19], bytes[20], bytes[21], bytes[22], bytes[23], bytes[24] },
                         bytes[1],bytes[2],bytes[3], bytes[4]);
                 }
+                m_aimHandler.SetNewRotation(newRotation);
             }
             catch (Exception e)
             {
                 Debug.LogError(e);
             }
-            m_aimHandler.SetNewRotation(newRotation);
             UpdateCheckMagCompleted();
         }
 

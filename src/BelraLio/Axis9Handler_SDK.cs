@@ -56,13 +56,13 @@ namespace BelraLio
                         new byte[] { bytes[19], bytes[20], bytes[21], bytes[22], bytes[23], bytes[24] },
                         bytes[1], bytes[2], bytes[3], bytes[4]);
                 }
+                // Skipped when Update threw, so a bad packet keeps the last rotation.
+                m_aimHandler.SetNewRotation(qua);
             }
             catch (Exception e)
             {
                 Debug.LogError(e);
             }
-            // Runs even when Update threw, so a bad packet sets the aim to the identity rotation.
-            m_aimHandler.SetNewRotation(qua);
 
             UpdateCheckMagCompleted();
         }

@@ -171,7 +171,7 @@ namespace BelraLio
             {
                 WWWForm form = new WWWForm();
                 form.AddField("mac", mac);
-                form.AddField("record", record);
+                form.AddField("record", record == null ? "" : record);
 
                 string url = serverURL + "/BelraLio/saveCalibrateRecord";
                 // Passing a null callback makes the remote save fire-and-forget; a failure is
@@ -284,11 +284,12 @@ namespace BelraLio
             string url = serverURL + "/gameLogin/registerByCode" +
                 string.Format("?serverIndex={0}", serverIndex) +
                 "&username=" + UnityWebRequest.EscapeURL(username) +
-                "&password=" + UnityWebRequest.EscapeURL(password) +
                 "&email=" + UnityWebRequest.EscapeURL(email) +
                 "&phone=" + UnityWebRequest.EscapeURL(phone) +
                 string.Format("&code={0}", code);
-            StartCoroutine(Post(url, new WWWForm(), callback));
+            WWWForm form = new WWWForm();
+            form.AddField("password", password);
+            StartCoroutine(Post(url, form, callback));
         }
 
         /// <summary>
@@ -810,6 +811,7 @@ namespace BelraLio
                 callback?.Invoke(JsonConvert.DeserializeObject<RequestResult>(request.downloadHandler.text));
             else
                 callback?.Invoke(new RequestResult());
+            request.Dispose();
         }
     }
 }
