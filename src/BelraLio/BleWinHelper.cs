@@ -125,13 +125,13 @@ namespace BelraLio
             {
                 //请求扫描发现的外设 
                 BleApi.ScanStatus res;
-                BleApi.DeviceUpdate device1 = new BleApi.DeviceUpdate();
+                BleApi.DeviceUpdate device = new BleApi.DeviceUpdate();
                 // Drains every pending result each frame, because one PollDevice call returns one
                 // item.
                 do
                 {
                     //每调用一次PollDevice，会从列表（检测到的外设或服务或特征的列表）返回一个设备，并将其从列表中移出
-                    res = BleApi.PollDevice(ref device1, false);
+                    res = BleApi.PollDevice(ref device, false);
                     //更新设备列表
                     if (res == BleApi.ScanStatus.AVAILABLE)
                     {
@@ -139,27 +139,26 @@ namespace BelraLio
                         // continue jumps to the while condition.
                         if (selectedDeviceId != null) continue;
 
-                        if (!deviceList.ContainsKey(device1.id))
+                        if (!deviceList.ContainsKey(device.id))
                         {
                             // Placeholder entry, since name and connectability may arrive in later
                             // updates for the same id.
-                            deviceList[device1.id] = new Dictionary<string, string>() { { "name", "" }, { "isConnectable", "False" } };
+                            deviceList[device.id] = new Dictionary<string, string>() { { "name", "" }, { "isConnectable", "False" } };
                             if (valsaNiaHelper.GetIsConnectName())
                             {
-                                string filters = string.IsNullOrEmpty(valsaNiaHelper.GetFilters()) ? bluetoothAim.deviceConfig.deviceName : valsaNiaHelper.GetFilters();
-                                Log($"发现设备{device1.name},is fileters empty:{string.IsNullOrEmpty(valsaNiaHelper.GetFilters())},current filters:{valsaNiaHelper.GetFilters()}");
+                                Log($"发现设备{device.name},is fileters empty:{string.IsNullOrEmpty(valsaNiaHelper.GetFilters())},current filters:{valsaNiaHelper.GetFilters()}");
                             }
                             else
                             {
-                                string DeviceAddress = NormalizeMac(ExtractMacFromDeviceId(device1.id));
+                                string DeviceAddress = NormalizeMac(ExtractMacFromDeviceId(device.id));
                                 string connectMacStr = NormalizeMac(valsaNiaHelper.GetConnectMacStr());
                                 Log($"发现设备 {DeviceAddress},is connectMacStr:{connectMacStr},DeviceAddress:{DeviceAddress}");
                             }
                         }
-                        if (device1.nameUpdated)
-                            deviceList[device1.id]["name"] = device1.name;
-                        if (device1.isConnectableUpdated)
-                            deviceList[device1.id]["isConnectable"] = device1.isConnectable.ToString();
+                        if (device.nameUpdated)
+                            deviceList[device.id]["name"] = device.name;
+                        if (device.isConnectableUpdated)
+                            deviceList[device.id]["isConnectable"] = device.isConnectable.ToString();
 
                         if (valsaNiaHelper.GetIsConnectName())
                         {
@@ -170,28 +169,28 @@ namespace BelraLio
                             var names = filters.Split('|');
                             foreach (var name in names)
                             {
-                                var name2 = name.Trim();
-                                if (string.Equals(name2, deviceList[device1.id]["name"].Trim(), StringComparison.OrdinalIgnoreCase)
-                                    && device1.isConnectable)
+                                var trimmedName = name.Trim();
+                                if (string.Equals(trimmedName, deviceList[device.id]["name"].Trim(), StringComparison.OrdinalIgnoreCase)
+                                    && device.isConnectable)
                                 {
-                                    selectedDeviceId = device1.id;
+                                    selectedDeviceId = device.id;
                                     StopDeviceScan();
-                                    Log($"匹配设备名：{name2}");
+                                    Log($"匹配设备名：{trimmedName}");
                                     break;
                                 }
                             }
                         }
                         else
                         {
-                            string DeviceAddress = NormalizeMac(ExtractMacFromDeviceId(device1.id));
+                            string DeviceAddress = NormalizeMac(ExtractMacFromDeviceId(device.id));
                             string connectMacStr = NormalizeMac(valsaNiaHelper.GetConnectMacStr());
                             // Both sides are reduced to uppercase hex, so separators don't matter.
                             // Contains lets connectMacStr hold several addresses.
                             if (!string.IsNullOrEmpty(connectMacStr)
                                 && connectMacStr.Contains(DeviceAddress)
-                                && device1.isConnectable)
+                                && device.isConnectable)
                             {
-                                selectedDeviceId = device1.id;
+                                selectedDeviceId = device.id;
                                 StopDeviceScan();
                                 Log($"匹配设备 MAC：{DeviceAddress}");
                             }

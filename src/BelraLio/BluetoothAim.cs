@@ -269,8 +269,6 @@ namespace BelraLio
         {
             if (helper != _bluetoothHelper) return;
             if (bluetoothStatus != BluetoothStatusEnum.Connected) return;
-            var valueClone = value;
-
             if (macAddress == null)
             {
                 // The MAC is parsed only from the first 500 packets. Once that count runs out, no
@@ -282,7 +280,7 @@ namespace BelraLio
                 }
             }
 
-            valsaNiaHelper.aimHandler.OnDataReceived(valueClone);
+            valsaNiaHelper.aimHandler.OnDataReceived(value);
         }
         
         private void OnCharacteristicChanged_windows(string deviceId, byte[] value)

@@ -267,9 +267,9 @@ namespace BelraLio
                         }
                         else if (characteristic.getName().ToLower().StartsWith(deviceConfig.characteristicNotify))
                         {
-                            var hubChacteristic = new BluetoothHelperCharacteristic(characteristic.getName());
-                            hubChacteristic.setService(_bluetoothService.getName());
-                            _bluetoothHelper.Subscribe(hubChacteristic);
+                            var notifyCharacteristic = new BluetoothHelperCharacteristic(characteristic.getName());
+                            notifyCharacteristic.setService(_bluetoothService.getName());
+                            _bluetoothHelper.Subscribe(notifyCharacteristic);
                         }
                     }
                 }
@@ -327,7 +327,6 @@ namespace BelraLio
                 return;
             }
 
-            var originBytes = value;
             // The counter increments on every packet, so MAC and version are only looked for in
             // the first 500 packets after a connection; after that the fields stay null if no
             // packet matched.
@@ -341,7 +340,7 @@ namespace BelraLio
                     ParseDeviceVersion(value);
             }
 
-            valsaNiaHelper.aimHandler.OnDataReceived(originBytes);
+            valsaNiaHelper.aimHandler.OnDataReceived(value);
         }
 
         private void OnCharacteristicChanged6Axis(BluetoothHelper helper, byte[] value, BluetoothHelperCharacteristic characteristic)
@@ -426,9 +425,7 @@ namespace BelraLio
                 return;
             }
 
-            var devices = nearbyDevices;
-
-            foreach (var device in devices)
+            foreach (var device in nearbyDevices)
             {
                 if (isConnectName)
                 {
@@ -453,12 +450,12 @@ namespace BelraLio
                 else
                 {
                     ValsaNiaLogger.Log(this, "发现设备 " + device.DeviceAddress + ",is connectMacStr:" + connectMacStr + ",DeviceAddress:" + device.DeviceAddress);
-                    var s = ap(device.DeviceAddress); //设备的Mac
-                    var b = ap(connectMacStr); //瞄准器的Mac
+                    var deviceMac = NormalizeMac(device.DeviceAddress); //设备的Mac
+                    var connectMac = NormalizeMac(connectMacStr); //瞄准器的Mac
                     // Both addresses are reduced to uppercase hex digits, so separators and case
                     // do not matter; connectMacStr may hold several addresses, as any containing
                     // match is accepted.
-                    if (b.Contains(s))
+                    if (connectMac.Contains(deviceMac))
                     {
                         _bluetoothHelper.setDeviceName(device.DeviceName);
                         _bluetoothHelper.setDeviceAddress(device.DeviceAddress);
@@ -746,12 +743,12 @@ namespace BelraLio
                 ValsaNiaLogger.Log(this, "MacAddress解析成功");
 
                 //开始获取标定记录
-                var macXXX = macAddress;
+                var requestedMac = macAddress;
                 // The MAC is captured so a record that arrives after a reconnect to another device
                 // is discarded.
-                valsaNiaHelper.valsaNiaNetwork.GetCalibrateRecord(macXXX, (record) =>
+                valsaNiaHelper.valsaNiaNetwork.GetCalibrateRecord(requestedMac, (record) =>
                 {
-                    if (macAddress != macXXX)
+                    if (macAddress != requestedMac)
                     {
                         //可能断线重连了，丢弃这个失效的消息
                         return;
@@ -776,7 +773,7 @@ namespace BelraLio
                 return false;
             }
 
-            var strings = new char[]
+            var allChars = new char[]
             {
                 '{',
                 '}',
@@ -813,7 +810,7 @@ namespace BelraLio
             }
             foreach (var c in mac.ToCharArray())
             {
-                if (Array.IndexOf(strings, c) == -1)
+                if (Array.IndexOf(allChars, c) == -1)
                 {
                     return false;
                 }
@@ -823,13 +820,12 @@ namespace BelraLio
                 return false;
             }
 
-            var m = mac.Substring(1, mac.Length - 2);
-            var ms = m.Split(':');
-            if (ms.Length != 6)
+            var subStrs = mac.Substring(1, mac.Length - 2).Split(':');
+            if (subStrs.Length != 6)
             {
                 return false;
             }
-            foreach (var s in ms)
+            foreach (var s in subStrs)
             {
                 if (s.Length != 2)
                 {
@@ -839,7 +835,7 @@ namespace BelraLio
                 {
                     // Indexes 0 to 2 are '{', '}' and ':', so this rejects them inside a group and
                     // keeps only 0-9 and A-F.
-                    if (Array.IndexOf(strings, c) <= 2)//保证MAC是16进制AF范围
+                    if (Array.IndexOf(allChars, c) <= 2)//保证MAC是16进制AF范围
                     {
                         return false;
                     }
@@ -1013,7 +1009,7 @@ namespace BelraLio
         /// <summary>
         /// Keeps only hex digits and uppercases them, for example "aa:bb-01" becomes "AABB01".
         /// </summary>
-        internal static string ap(string mac) => string.Concat(from c in mac
+        internal static string NormalizeMac(string mac) => string.Concat(from c in mac
                                                                where Uri.IsHexDigit(c)
                                                                select c).ToUpper();
         #endregion

@@ -11,16 +11,16 @@ namespace BelraLio
         {
             // getDefaultAdapter returns null on devices without Bluetooth, which counts as
             // disabled here.
-            using var bluetoothAdapter = new AndroidJavaClass("android.bluetooth.BluetoothAdapter");
-            using var mBluetoothAdapter =
-                bluetoothAdapter.CallStatic<AndroidJavaObject>("getDefaultAdapter");
-            if (mBluetoothAdapter == null)
+            using var btAdapterClass = new AndroidJavaClass("android.bluetooth.BluetoothAdapter");
+            using var btAdapter =
+                btAdapterClass.CallStatic<AndroidJavaObject>("getDefaultAdapter");
+            if (btAdapter == null)
             {
                 Debug.Log("当前设备不支持蓝牙功能");
                 return false;
             }
 
-            return mBluetoothAdapter.Call<bool>("isEnabled");
+            return btAdapter.Call<bool>("isEnabled");
         }
 
         /// <summary>
@@ -35,41 +35,41 @@ namespace BelraLio
             {
                 var sdkInt = version.GetStatic<int>("SDK_INT");
 
-                List<string> permissionListA = new List<string>();
+                List<string> locationPermissions = new List<string>();
                 // Below API 23 both lists stay empty, so the check passes and nothing is asked
                 // for.
                 if (sdkInt >= 23) //6.0
                 {
                     //定位权限
-                    permissionListA.Add("android.permission.ACCESS_COARSE_LOCATION");
-                    permissionListA.Add("android.permission.ACCESS_FINE_LOCATION");
+                    locationPermissions.Add("android.permission.ACCESS_COARSE_LOCATION");
+                    locationPermissions.Add("android.permission.ACCESS_FINE_LOCATION");
                 }
 
-                List<string> permissionListB = new List<string>();
+                List<string> bluetoothPermissions = new List<string>();
                 if (sdkInt >= 23) //6.0
                 {
                     //蓝牙权限
                     if (sdkInt < 31) //12.0
                     {
-                        permissionListB.Add("android.permission.BLUETOOTH");
-                        permissionListB.Add("android.permission.BLUETOOTH_ADMIN");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_ADMIN");
                     }
                     else
                     {
-                        permissionListB.Add("android.permission.BLUETOOTH_SCAN");
-                        permissionListB.Add("android.permission.BLUETOOTH_ADVERTISE");
-                        permissionListB.Add("android.permission.BLUETOOTH_CONNECT");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_SCAN");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_ADVERTISE");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_CONNECT");
                     }
                 }
 
-                if (IsPermissionsGranted(permissionListA) && IsPermissionsGranted(permissionListB))
+                if (IsPermissionsGranted(locationPermissions) && IsPermissionsGranted(bluetoothPermissions))
                 {
                     return false;
                 }
 
-                RequestUserPermissions(permissionListA.ToArray(), () =>
+                RequestUserPermissions(locationPermissions.ToArray(), () =>
                 {
-                    RequestUserPermissions(permissionListB.ToArray(), onAllGranted, onDenied);
+                    RequestUserPermissions(bluetoothPermissions.ToArray(), onAllGranted, onDenied);
                 }, onDenied);
             }
 

@@ -16,8 +16,7 @@ namespace BelraLio
                         Debug.Log("当前设备不支持蓝牙功能");
                         return false;
                     }
-                    var enabled = btAdapter.Call<bool>("isEnabled");
-                    return enabled;
+                    return btAdapter.Call<bool>("isEnabled");
                 }
             }
         }
@@ -27,36 +26,36 @@ namespace BelraLio
             using (var versionClass = new AndroidJavaClass("android.os.Build$VERSION"))
             {
                 var SDK_INT = versionClass.GetStatic<int>("SDK_INT");
-                var permissionListA = new List<string>();
-                var permissionListB = new List<string>();
+                var locationPermissions = new List<string>();
+                var bluetoothPermissions = new List<string>();
                 // Below API 23 both lists are empty and count as granted, so no request is made.
                 if (SDK_INT >= 23)
                 {
-                    permissionListA.Add("android.permission.ACCESS_COARSE_LOCATION");
-                    permissionListA.Add("android.permission.ACCESS_FINE_LOCATION");
+                    locationPermissions.Add("android.permission.ACCESS_COARSE_LOCATION");
+                    locationPermissions.Add("android.permission.ACCESS_FINE_LOCATION");
                     // API 31 and later use the runtime BLUETOOTH_SCAN, ADVERTISE and CONNECT
                     // permissions in place of BLUETOOTH and BLUETOOTH_ADMIN.
                     if (SDK_INT < 31)
                     {
-                        permissionListB.Add("android.permission.BLUETOOTH");
-                        permissionListB.Add("android.permission.BLUETOOTH_ADMIN");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_ADMIN");
                     }
                     else
                     {
-                        permissionListB.Add("android.permission.BLUETOOTH_SCAN");
-                        permissionListB.Add("android.permission.BLUETOOTH_ADVERTISE");
-                        permissionListB.Add("android.permission.BLUETOOTH_CONNECT");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_SCAN");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_ADVERTISE");
+                        bluetoothPermissions.Add("android.permission.BLUETOOTH_CONNECT");
                     }
                 }
-                if (IsPermissionsGranted(permissionListA) && IsPermissionsGranted(permissionListB))
+                if (IsPermissionsGranted(locationPermissions) && IsPermissionsGranted(bluetoothPermissions))
                 {
                     return false;
                 }
                 // Location is requested first and the Bluetooth set only after it is fully
                 // granted, so the two system prompts never overlap.
-                RequestUserPermissions(permissionListA.ToArray(), () =>
+                RequestUserPermissions(locationPermissions.ToArray(), () =>
                 {
-                    RequestUserPermissions(permissionListB.ToArray(), onAllGranted, onDenied);
+                    RequestUserPermissions(bluetoothPermissions.ToArray(), onAllGranted, onDenied);
                 }, onDenied);
                 return true;
             }
