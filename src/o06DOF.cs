@@ -55,18 +55,16 @@ public class o06DOF
             overallGVectorCredibility = overallGVectorCredibility * 0.3f +
                                         accelerationRSensitivity * accelerationAngleSensitivity * 0.7f;
 
-            var gyroscopeCredibility = Mathf.Pow(1 - 1 / (1f + gyroscope.magnitude), 5);
-
             acceleratorGlobal = quaternion * accelerator;
             var compensationTarget = new Vector3(0, -1, 0);
-            var tempTotal =
+            var angleToTarget =
                 Vector3.Angle(acceleratorGlobal, compensationTarget);
 
-            var insurance = Vector3.RotateTowards(acceleratorGlobal,
-                compensationTarget, tempTotal / 180f *
+            var correctedAccelerator = Vector3.RotateTowards(acceleratorGlobal,
+                compensationTarget, angleToTarget / 180f *
                                     Mathf.PI * Mathf.Pow(overallGVectorCredibility, 1) * 0.1f, 1f);
 
-            var tempFromTo = Quaternion.FromToRotation(quaternion * accelerator, insurance);
+            var tempFromTo = Quaternion.FromToRotation(quaternion * accelerator, correctedAccelerator);
 
             quaternion = tempFromTo * quaternion;
 
@@ -99,29 +97,25 @@ public class o06DOF
         {
             var min = bytes[16];
             var sec = bytes[17];
-            var millis = SNum(bytes[1], bytes[2]);
-            var lastMs = ((min * 60d) + sec) * 1000d + millis;
-            if (LastMS == 0) LastMS = lastMs;
-            var timeGapMs = lastMs - LastMS;
+            var millis = ToSignedShort(bytes[1], bytes[2]);
+            var currentMs = ((min * 60d) + sec) * 1000d + millis;
+            if (LastMS == 0) LastMS = currentMs;
+            var timeGapMs = currentMs - LastMS;
             if (timeGapMs < 0) timeGapMs += 60 * 60 * 1000d; // the clock's minutes run 0-59
 
 
-            LastMS = lastMs;
+            LastMS = currentMs;
             var TimeGap = timeGapMs / 1000;
 
-            var Index = bytes[3].ToString();
-            var Ax = (SNum(bytes[4], bytes[5]) / 32768f) * 16f;
-            var Ay = (SNum(bytes[6], bytes[7]) / 32768f) * 16f;
-            var Az = (SNum(bytes[8], bytes[9]) / 32768f) * 16f;
-            var arg = (SNum(bytes[10], bytes[11]) / 32768f) * 2000f;
-            var brg = (SNum(bytes[12], bytes[13]) / 32768f) * 2000f;
-            var crg = (SNum(bytes[14], bytes[15]) / 32768f) * 2000f;
-            var acce = new[] { Ax.ToString("#0.000"), Ay.ToString("#0.000"), Az.ToString("#0.000") };
-            var gyro = new[] { arg.ToString("#0.000"), brg.ToString("#0.000"), crg.ToString("#0.000") };
-            var TimeStamp = new[] { min.ToString(), sec.ToString(), millis.ToString() };
-            var agx = arg * (float)TimeGap;
-            var agy = brg * (float)TimeGap;
-            var agz = crg * (float)TimeGap;
+            var Ax = (ToSignedShort(bytes[4], bytes[5]) / 32768f) * 16f;
+            var Ay = (ToSignedShort(bytes[6], bytes[7]) / 32768f) * 16f;
+            var Az = (ToSignedShort(bytes[8], bytes[9]) / 32768f) * 16f;
+            var Gx = (ToSignedShort(bytes[10], bytes[11]) / 32768f) * 2000f;
+            var Gy = (ToSignedShort(bytes[12], bytes[13]) / 32768f) * 2000f;
+            var Gz = (ToSignedShort(bytes[14], bytes[15]) / 32768f) * 2000f;
+            var agx = Gx * (float)TimeGap;
+            var agy = Gy * (float)TimeGap;
+            var agz = Gz * (float)TimeGap;
 
 
             return new SixData(new Vector3(Ax, Ay, Az),
@@ -130,11 +124,10 @@ public class o06DOF
 
         protected double LastMS = 0;
 
-        private float SNum(byte b1, byte b2)
+        private float ToSignedShort(byte b1, byte b2)
         {
             var temp = (ushort) (b1 * 256 + b2);
-            var temp1 = (short) temp;
-            return temp1;
+            return (short) temp;
         }
 
         public Vector3 accelerationNG

@@ -13,8 +13,8 @@ namespace BelraLio
             set
             {
                 _gameRotation = value;
-                var euler = _gameRotation * Vector3.forward;
-                var quaternion = Quaternion.LookRotation(euler);
+                var forward = _gameRotation * Vector3.forward;
+                var quaternion = Quaternion.LookRotation(forward);
                 valsaNiaHelper.InvokeOnRotationUpdate(quaternion);
             }
         }

@@ -53,13 +53,13 @@ namespace BelraLio
             var checkSum = sum == bytes[4];
 
             // m/s 根据发射光管的间隔距离和用时 计算出来的 (0.05m / (时间ms/1000))，得出是m/s
-            var arrowArrowSpeed = (0.05f / (time / 1000));
+            var arrowSpeed = (0.05f / (time / 1000));
 
             // 放大游戏中的箭速度
-            gameArrowSpeed = Mathf.Sqrt((arrowArrowSpeed * arrowArrowSpeed) * solidArrowWeight / gameArrowWeight);
+            gameArrowSpeed = Mathf.Sqrt((arrowSpeed * arrowSpeed) * solidArrowWeight / gameArrowWeight);
 
             string msg = string.Format("序号{0}，时区1：{1}毫秒，时区2：{2}毫秒，校验：{3}，实体箭速度：{4}m/s，游戏箭速度：{5}m/s"
-                , shootID, time1, time2, checkSum, arrowArrowSpeed, gameArrowSpeed);
+                , shootID, time1, time2, checkSum, arrowSpeed, gameArrowSpeed);
 
             ValsaNiaLogger.Log(this, msg);
 
@@ -83,16 +83,16 @@ namespace BelraLio
             ValsaNiaLogger.Log(this, "切换弹夹后：" + BitConverter.ToString(bytes));
 
             // Until a device-info packet arrives the type is NONE, so events report HOUYIPro.
-            BluetoothDeviceType bluetoothDevice = this.bluetoothDeviceType == BluetoothDeviceType.NONE ? BluetoothDeviceType.HOUYIPro : this.bluetoothDeviceType;
+            BluetoothDeviceType deviceType = this.bluetoothDeviceType == BluetoothDeviceType.NONE ? BluetoothDeviceType.HOUYIPro : this.bluetoothDeviceType;
 
             // Byte 1 values other than 0 or 1 raise no event.
             if (bytes[1] == 0)
             {
-                valsaNiaHelper.InvokeOnBleDevice(bluetoothDevice, BluetoothDeviceStatus.MagazineSeparation);
+                valsaNiaHelper.InvokeOnBleDevice(deviceType, BluetoothDeviceStatus.MagazineSeparation);
             }
             else if (bytes[1] == 1)
             {
-                valsaNiaHelper.InvokeOnBleDevice(bluetoothDevice, BluetoothDeviceStatus.MagazineLoading);
+                valsaNiaHelper.InvokeOnBleDevice(deviceType, BluetoothDeviceStatus.MagazineLoading);
             }
         }
 
@@ -101,15 +101,15 @@ namespace BelraLio
         {
             ValsaNiaLogger.Log(this, "操作上膛状态：" + BitConverter.ToString(bytes));
 
-            BluetoothDeviceType bluetoothDevice = this.bluetoothDeviceType == BluetoothDeviceType.NONE ? BluetoothDeviceType.HOUYIPro : this.bluetoothDeviceType;
+            BluetoothDeviceType deviceType = this.bluetoothDeviceType == BluetoothDeviceType.NONE ? BluetoothDeviceType.HOUYIPro : this.bluetoothDeviceType;
 
             if (bytes[1] == 0)
             {
-                valsaNiaHelper.InvokeOnBleDevice(bluetoothDevice, BluetoothDeviceStatus.ChamberEmpty);
+                valsaNiaHelper.InvokeOnBleDevice(deviceType, BluetoothDeviceStatus.ChamberEmpty);
             }
             else if (bytes[1] == 1)
             {
-                valsaNiaHelper.InvokeOnBleDevice(bluetoothDevice, BluetoothDeviceStatus.Chambered);
+                valsaNiaHelper.InvokeOnBleDevice(deviceType, BluetoothDeviceStatus.Chambered);
             }
         }
 
