@@ -35,7 +35,7 @@ namespace BelraLio
                 }
             );
 
-            InitJsonClass<ByteToShort>(() => new ByteToShort((Func<short, double>)null, 10, false), new[]
+            InitJsonClass<ByteToShort>(() => new ByteToShort(null, 10, false), new[]
                 {
                     "MinCount", //类型是int
                     "Reverse", //类型是bool
@@ -56,7 +56,7 @@ namespace BelraLio
                     "ThresholdRate" //类型是double
                 }
             );
-            InitJsonClass<EllipsoidFitting>(() => new EllipsoidFitting(default, (MathNet.Numerics.LinearAlgebra.Matrix<double>)null, default), new[]
+            InitJsonClass<EllipsoidFitting>(() => new EllipsoidFitting(default, null, default), new[]
                 {
                     "Center", //类型是o0.Geometry.Vector<double>
                     "CorrectMatrixArray", //类型是MathNet.Numerics.LinearAlgebra.Matrix

@@ -226,14 +226,14 @@ namespace BelraLio
         {
             Type type = _9Axis.Attitude.GetType();
             //通过反射获取值
-            object gti = type.GetField("GyrByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
-            object ati = type.GetField("AccByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
-            object mti = type.GetField("MagByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
+            object savedGyrByteIndex = type.GetField("GyrByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
+            object savedAccByteIndex = type.GetField("AccByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
+            object savedMagByteIndex = type.GetField("MagByteIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_9Axis.Attitude);
 
             //比较值，应该使用Equals()方法比较是否相同
-            bool r1 = GyrByteIndex.Equals(gti);
-            bool r2 = AccByteIndex.Equals(ati);
-            bool r3 = MagByteIndex.Equals(mti);
+            bool r1 = GyrByteIndex.Equals(savedGyrByteIndex);
+            bool r2 = AccByteIndex.Equals(savedAccByteIndex);
+            bool r3 = MagByteIndex.Equals(savedMagByteIndex);
             return r1 && r2 && r3;
         }
 
@@ -286,10 +286,10 @@ namespace BelraLio
         {
             // The identity is kept only on this device, not in the uploaded calibration record.
             _9Axis.SetIdentity();
-            var accIden = _9Axis.AccIdentity;
-            var magIden = _9Axis.MagIdentity;
-            PlayerPrefs.SetString("AccIdentity0", JsonConvert.SerializeObject((object)(new double[] { accIden.x, accIden.y, accIden.z })));
-            PlayerPrefs.SetString("MagIdentity0", JsonConvert.SerializeObject((object)(new double[] { magIden.x, magIden.y, magIden.z })));
+            var accIdentity = _9Axis.AccIdentity;
+            var magIdentity = _9Axis.MagIdentity;
+            PlayerPrefs.SetString("AccIdentity0", JsonConvert.SerializeObject(new double[] { accIdentity.x, accIdentity.y, accIdentity.z }));
+            PlayerPrefs.SetString("MagIdentity0", JsonConvert.SerializeObject(new double[] { magIdentity.x, magIdentity.y, magIdentity.z }));
         }
     }
 }

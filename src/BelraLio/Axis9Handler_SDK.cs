@@ -151,10 +151,10 @@ namespace BelraLio
             try
             {
                 ValsaNiaLogger.Log(this, "开始序列化九轴数据");
-                string Json = attitudeJson.Stringify(_9Axis.Attitude);
-                if (!string.IsNullOrEmpty(Json))
+                string json = attitudeJson.Stringify(_9Axis.Attitude);
+                if (!string.IsNullOrEmpty(json))
                 {
-                    ValsaNiaLogger.Log(this, $"九轴数据序列化完成(长度{Json.Length})\n" +
+                    ValsaNiaLogger.Log(this, $"九轴数据序列化完成(长度{json.Length})\n" +
                         $"GyrMeanLen:{_9Axis.Attitude.GyrCalibrater.Mean.Length}\n" +
                         $"MagVariance:{_9Axis.Attitude.MagCalibrater.Variance}");
 
@@ -178,7 +178,7 @@ namespace BelraLio
                         Debug.Log("MacAddress为null，无法上传校准记录！");
                         return;
                     }
-                    m_aimHandler.valsaNiaHelper.valsaNiaNetwork.SaveCalibrateRecord(macAddress, Json);
+                    m_aimHandler.valsaNiaHelper.valsaNiaNetwork.SaveCalibrateRecord(macAddress, json);
                 }
             }
             catch (Exception e)
@@ -218,12 +218,12 @@ namespace BelraLio
             Type type = obj.GetType();
             // Reads non-public fields by name; the names must match the fields in
             // _9AxisPreProcessor, or GetField returns null and the dereference throws.
-            var GyrByteIndex = type.GetField("GyrByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
-            var AccByteIndex = type.GetField("AccByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
-            var MagByteIndex = type.GetField("MagByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
-            bool right1 = this.GyrByteIndex.Equals(GyrByteIndex);
-            bool right2 = this.AccByteIndex.Equals(AccByteIndex);
-            bool right3 = this.MagByteIndex.Equals(MagByteIndex);
+            var savedGyrByteIndex = type.GetField("GyrByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
+            var savedAccByteIndex = type.GetField("AccByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
+            var savedMagByteIndex = type.GetField("MagByteIndex", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(obj);
+            bool right1 = GyrByteIndex.Equals(savedGyrByteIndex);
+            bool right2 = AccByteIndex.Equals(savedAccByteIndex);
+            bool right3 = MagByteIndex.Equals(savedMagByteIndex);
             return right1 & right2 & right3;
         }
 

@@ -101,13 +101,11 @@ namespace BelraLio
                         throw new Exception("获取PropertyInfo[" + propertyName  + "]失败");
                     }
                     
-                    var value = ToJTokenByImporter(propertyInfo.GetValue(fromObject));
-                    target[propertyName] = value;
+                    target[propertyName] = ToJTokenByImporter(propertyInfo.GetValue(fromObject));
                     continue;
                 }
                 
-                var valueTemp = ToJTokenByImporter(fieldInfo.GetValue(fromObject));
-                target[propertyName] = valueTemp;
+                target[propertyName] = ToJTokenByImporter(fieldInfo.GetValue(fromObject));
             }
         }
 
@@ -127,11 +125,11 @@ namespace BelraLio
             {
                 if (IsArray(type) && type.GetArrayRank() == 1)
                 {
-                    var valueType = type.GetElementType();
-                    importerDict.TryGetValue(valueType, out f);
+                    var elementType = type.GetElementType();
+                    importerDict.TryGetValue(elementType, out f);
                     if (f == null)
                     {
-                        throw new Exception("缺少Type<" + valueType.Name + ">的Importer");
+                        throw new Exception("缺少Type<" + elementType.Name + ">的Importer");
                     }
                     var jArray = new JArray();
                     var array = (Array) o;
@@ -166,14 +164,14 @@ namespace BelraLio
             {
                 if (IsArray(type) && type.GetArrayRank() == 1)
                 {
-                    var valueType = type.GetElementType();
-                    exporterDict.TryGetValue(valueType, out f);
+                    var elementType = type.GetElementType();
+                    exporterDict.TryGetValue(elementType, out f);
                     if (f == null)
                     {
-                        throw new Exception("缺少Type<" + valueType.Name + ">的Exporter");
+                        throw new Exception("缺少Type<" + elementType.Name + ">的Exporter");
                     }
                     var jArray = (JArray)jt;
-                    var array = Array.CreateInstance(valueType, jArray.Count);
+                    var array = Array.CreateInstance(elementType, jArray.Count);
                     for (int i = 0; i < array.Length; i++)
                     {
                         array.SetValue(jArray[i].Type == JTokenType.Null ? null : f(jArray[i]), i);
@@ -202,13 +200,11 @@ namespace BelraLio
                     {
                         throw new Exception("获取PropertyInfo[" + fieldName  + "]失败");
                     }
-                    var value = ParseByExporter(fromJson[fieldName], propertyInfo.PropertyType);
-                    propertyInfo.SetValue(target, value);
+                    propertyInfo.SetValue(target, ParseByExporter(fromJson[fieldName], propertyInfo.PropertyType));
                     continue;
                 }
 
-                var valueTemp = ParseByExporter(fromJson[fieldName], fieldInfo.FieldType);
-                fieldInfo.SetValue(target, valueTemp);
+                fieldInfo.SetValue(target, ParseByExporter(fromJson[fieldName], fieldInfo.FieldType));
             }
         }
         

@@ -116,13 +116,11 @@ namespace BelraLio
                         throw new Exception("获取PropertyInfo[" + name + "]失败");
                     }
 
-                    JToken jt = this.ToJTokenByImporter(property.GetValue(fromObject));
-                    target[name] = jt;
+                    target[name] = this.ToJTokenByImporter(property.GetValue(fromObject));
                 }
                 else
                 {
-                    JToken jt = this.ToJTokenByImporter(field.GetValue(fromObject));
-                    target[name] = jt;
+                    target[name] = this.ToJTokenByImporter(field.GetValue(fromObject));
                 }
             }
         }
@@ -195,10 +193,10 @@ namespace BelraLio
                     if (exporter == null)
                         throw new Exception("缺少Type<" + eleType.Name + ">的Exporter");
                     JArray jarr = (JArray)jt;
-                    Array dArray = Array.CreateInstance(eleType, jarr.Count);
-                    for (int i = 0; i < dArray.Length; i++)
-                        dArray.SetValue(jarr[i].Type == JTokenType.Null ? null : exporter(jarr[i]), i);
-                    return dArray;
+                    Array arr = Array.CreateInstance(eleType, jarr.Count);
+                    for (int i = 0; i < arr.Length; i++)
+                        arr.SetValue(jarr[i].Type == JTokenType.Null ? null : exporter(jarr[i]), i);
+                    return arr;
                 }
                 else
                 {
@@ -227,13 +225,11 @@ namespace BelraLio
                     }
                     // The value is converted to the declared member type, so a bool? property
                     // needs the bool? exporter, not bool.
-                    System.Object val = this.ParseByExporter(fromJson[name], property.PropertyType);
-                    property.SetValue(target, val);
+                    property.SetValue(target, this.ParseByExporter(fromJson[name], property.PropertyType));
                 }
                 else
                 {
-                    System.Object val = this.ParseByExporter(fromJson[name], field.FieldType);
-                    field.SetValue(target, val);
+                    field.SetValue(target, this.ParseByExporter(fromJson[name], field.FieldType));
                 }
             }
         }
