@@ -31,7 +31,7 @@ namespace BelraLio
     }
 
     /// <summary>
-    /// LoginNofify json数据
+    /// LoginNotify json数据
     /// </summary>
     public class LoginResult
     {
@@ -270,7 +270,7 @@ namespace BelraLio
         /// <summary>
         /// 验证码注册
         /// </summary>
-        /// <param name="serverIndex">服务器土豆索引</param>
+        /// <param name="serverIndex">服务器索引</param>
         /// <param name="username"></param>
         /// <param name="password"></param>
         /// <param name="email"></param>
@@ -295,7 +295,7 @@ namespace BelraLio
         /// <summary>
         /// 通过手机号或者邮箱重置密码
         /// </summary>
-        /// <param name="serverIndex">服务器土豆索引</param>
+        /// <param name="serverIndex">服务器索引</param>
         /// <param name="account">游戏账户名</param>
         /// <param name="codeAccount">手机号或者邮箱账户</param>
         /// <param name="code">验证码</param>
@@ -432,7 +432,7 @@ namespace BelraLio
 
             string url = serverURL + "/BelraLio/login";
             StartCoroutine(Post(url, form,
-                new System.Action<RequestResult>(res => {
+                res => {
                     // The token is stored only on code 0; a failed login leaves any earlier token
                     // in place.
                     bool success = res.code == 0;
@@ -443,7 +443,7 @@ namespace BelraLio
                     result.success = success;
                     result.message = res.msg;
                     callback?.Invoke(result);
-                })));
+                }));
         }
 
         /// <summary>
@@ -480,7 +480,7 @@ namespace BelraLio
 
             string url = serverURL + "/BelraLio/getUserInfo";
             StartCoroutine(Post(url, form,
-                new System.Action<RequestResult>(res => {
+                res => {
                     if (res.code == 0)
                     {
                         // On code 0, data is expected to be a JSON object with nickname, avatarUrl
@@ -493,7 +493,7 @@ namespace BelraLio
 
                     result.message = res.msg;
                     callback?.Invoke(result);
-                })));
+                }));
         }
 
         /// <summary>
